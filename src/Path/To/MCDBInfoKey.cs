@@ -1,0 +1,4 @@
+public enum MCDBInfoKey
+{
+	key_Version
+}

@@ -1,0 +1,8 @@
+namespace MailChatHelper
+{
+	public enum MCLANTcpConnectType
+	{
+		None,
+		DownloadFile = 2101
+	}
+}
