@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
+using System.IO;
 using System.Linq;
+using Tools;
 
 namespace MailChatHelper
 {
@@ -57,6 +59,7 @@ namespace MailChatHelper
         /// </summary>
         private MCDatabase()
         {
+            mDatabaseFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailChatHelper.db");
         }
 
         /// <summary>
@@ -64,6 +67,11 @@ namespace MailChatHelper
         /// </summary>
         public void Dispose()
         {
+            if (mConnection != null)
+            {
+                mConnection.Dispose();
+                mConnection = null;
+            }
         }
 
         /// <summary>
@@ -72,7 +80,34 @@ namespace MailChatHelper
         /// <returns></returns>
         public bool InitDatabase()
         {
-            return true;
+            try
+            {
+                if (mConnection == null)
+                {
+                    mConnection = new SQLiteConnection("Data Source=" + mDatabaseFilePath);
+                    mConnection.Open();
+                }
+
+                ExecuteNonQuery("CREATE TABLE IF NOT EXISTS info (key TEXT PRIMARY KEY, value TEXT)", null);
+                ExecuteNonQuery("CREATE TABLE IF NOT EXISTS file (md5 TEXT NOT NULL, path TEXT)", null);
+
+                // 记录版本
+                Dictionary<string, object> dicVersion = new Dictionary<string, object>
+                {
+                    { "key", MCDBInfoKey.key_Version.ToString() },
+                    { "value", AppConfig.Versions?.ToString() }
+                };
+                if (ExecuteNonQuery(GetUpdateSql("info", dicVersion, "key=@key"), dicVersion) <= 0)
+                {
+                    ExecuteNonQuery(GetInsertSql("info", dicVersion), dicVersion);
+                }
+                return true;
+            }
+            catch (Exception exp)
+            {
+                AppLog.Exception("初始化数据库失败！", exp);
+                return false;
+            }
         }
 
         #region 文件表
@@ -83,7 +118,13 @@ namespace MailChatHelper
         /// <param name="strMD5"></param>
         public DataTable SelectFileData17(string strMD5)
         {
-            return null;
+            DataTable dtFile = new DataTable();
+            using (SQLiteCommand command = CreateCommand("SELECT * FROM file WHERE md5=@md5", new Dictionary<string, object> { { "md5", strMD5 } }))
+            using (SQLiteDataReader reader = command.ExecuteReader())
+            {
+                dtFile.Load(reader);
+            }
+            return dtFile;
         }
 
         #endregion 文件表
@@ -106,6 +147,30 @@ namespace MailChatHelper
         private string GetUpdateSql(string strTableName, Dictionary<string, object> dicKeyValue, string strWhere)
         {
             return $@"UPDATE {strTableName} SET {string.Join(",", dicKeyValue.Keys.Select(item => $"{item}=@{item}"))} " + (string.IsNullOrWhiteSpace(strWhere) ? "" : $"WHERE {strWhere}");
+        }
+
+        /// <summary>
+        /// 执行Sql，返回影响的行数
+        /// </summary>
+        private int ExecuteNonQuery(string strSql, Dictionary<string, object> dicKeyValue)
+        {
+            using (SQLiteCommand command = CreateCommand(strSql, dicKeyValue))
+            {
+                return command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// 创建带参数（@键）的命令
+        /// </summary>
+        private SQLiteCommand CreateCommand(string strSql, Dictionary<string, object> dicKeyValue)
+        {
+            SQLiteCommand command = new SQLiteCommand(strSql, mConnection);
+            foreach (KeyValuePair<string, object> item in dicKeyValue ?? new Dictionary<string, object>())
+            {
+                command.Parameters.AddWithValue("@" + item.Key, item.Value);
+            }
+            return command;
         }
 
         #endregion 基础

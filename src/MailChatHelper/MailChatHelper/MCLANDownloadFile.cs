@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Threading;
 using Tools;
 
 namespace MailChatHelper
@@ -71,6 +72,10 @@ namespace MailChatHelper
         public List<IPEndPoint> GetCanDownloads(string strFileMd5)
         {
             MCLANDownloadFileClient client = new MCLANDownloadFileClient(strFileMd5);
+            client.GetDownloads();
+
+            // 等待其他电脑响应
+            Thread.Sleep(5 * 1000);
             return client.Downloads;
         }
 

@@ -101,7 +101,7 @@ namespace MailChatHelper
             mUdpClient = new UdpClient(mUdpPort);
 
             mUdpIPEndPoint = (IPEndPoint)mUdpClient.Client.LocalEndPoint;
-            mUdpBroadcast = new IPEndPoint(IPAddress.Parse("255.255.255.255"), mUdpPort);
+            mUdpBroadcast = new IPEndPoint(IPAddress.Parse(MCLANConfig.Instance.GetConfig(MCLANConfigType.LANUdpBroadcast)), mUdpPort);
 
             ThreadPool.QueueUserWorkItem(new WaitCallback((state) =>
             {
@@ -122,8 +122,8 @@ namespace MailChatHelper
             IPEndPoint ipepPoint = new IPEndPoint(IPAddress.Any, mUdpPort);
             byte[] arMessage = mUdpClient.EndReceive(ar, ref ipepPoint);
 
-            // 只有与端口不相同时才是收到外部消息
-            if (ipepPoint.Port != mUdpPort)
+            // 只有不是本机从该端口发出的才是收到外部消息
+            if (ipepPoint.Port != mUdpPort || !(IPAddress.IsLoopback(ipepPoint.Address) || NetHelper.GetAllIP().Contains(ipepPoint.Address.ToString())))
             {
                 OnReceiveMessageEvent(new MCLANUdpReceiveMessageEventArgs(new MCLANUdpMessage(ipepPoint, arMessage)));
             }

@@ -559,9 +559,13 @@ namespace MailChatHelper
             Tools.AppLog.Info("服务类创建成功！" + remotingServer);
             using (Tools.NetHelper.RemotingShieldRestore())
             {
-                System.Runtime.Remoting.RemotingConfiguration.Configure(AppDomain.CurrentDomain.FriendlyName + ".exe.config", false);
+                System.Runtime.Remoting.RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
             }
             Tools.AppLog.Info("远程类型注册成功！");
+            MCLANUdp.Instance.InitLANUdp();
+            MCLANDownloadFile.Instance.InitLANDownloadFile();
+            MCLANTcp.Instance.InitLANTcp();
+            MCDatabase.Instance.InitDatabase();
 
             this.Show();
         }

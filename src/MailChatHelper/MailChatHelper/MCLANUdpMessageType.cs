@@ -3,7 +3,7 @@ namespace MailChatHelper
 	public enum MCLANUdpMessageType
 	{
 		None,
-		WantDownloadFile = 11001,
-		CanDownloadFile = 11002
+		WantDownload = 11001,
+		CanDownload = 11002
 	}
 }
