@@ -123,7 +123,7 @@ namespace MailChatHelper
             byte[] arMessage = mUdpClient.EndReceive(ar, ref ipepPoint);
 
             // 只有不是本机从该端口发出的才是收到外部消息
-            if (ipepPoint.Port != mUdpPort || !(IPAddress.IsLoopback(ipepPoint.Address) || NetHelper.GetAllIP().Contains(ipepPoint.Address.ToString())))
+            if (ipepPoint.Port != mUdpPort || !(IPAddress.Loopback.Equals(ipepPoint.Address) || NetHelper.GetAllIP().Contains(ipepPoint.Address.ToString())))
             {
                 OnReceiveMessageEvent(new MCLANUdpReceiveMessageEventArgs(new MCLANUdpMessage(ipepPoint, arMessage)));
             }
