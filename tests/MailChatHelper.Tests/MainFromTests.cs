@@ -160,8 +160,7 @@ namespace MailChatHelper.Tests
         {
             using (EventWaitHandle ewhMailChat = new EventWaitHandle(false, EventResetMode.AutoReset, "MailChat"))
             {
-                // MailChat goes on when told
-                ThreadPool.RegisterWaitForSingleObject(ewhMailChat, (state, timedOut) => { }, null, -1, false);
+                // MailChat runs but does not answer in time
                 int nFrom = Count();
                 int nWindows = Directory.GetFiles(HelperFixture.Windows).Length;
 
@@ -171,6 +170,8 @@ namespace MailChatHelper.Tests
                 Assert.NotNull(Wait(nFrom, "OpenMailChat"));
                 Assert.True(thCurrent.IsAlive);
 
+                // MailChat goes on when told
+                ThreadPool.RegisterWaitForSingleObject(ewhMailChat, (state, timedOut) => { }, null, -1, false);
                 string strNewer = Path.Combine(HelperFixture.BaseDirectory, "app-99.0.0.0");
                 Directory.CreateDirectory(strNewer);
                 try
