@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for MailChat's upgrade host: an HTTP server on 127.0.0.1:<port> that answers GET /?version=<version>
-# with {"version", "latest", "patch"}, where patch counts the versions of its own list newer than the one asked about.
+# with {"version", "patch"}, where patch counts the versions of its own list newer than the one asked about.
 import json
 import sys
 from http.server import BaseHTTPRequestHandler, HTTPServer
@@ -21,7 +21,7 @@ class UpgradeHandler(BaseHTTPRequestHandler):
         except ValueError:
             self.send_error(400, "bad version")
             return
-        body = json.dumps({"version": version, "latest": VERSIONS[-1], "patch": patch}).encode()
+        body = json.dumps({"version": version, "patch": patch}).encode()
         self.send_response(200)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(body)))
