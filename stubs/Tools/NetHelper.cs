@@ -62,7 +62,6 @@ namespace Tools
                 }))
                 {
                     process.WaitForExit();
-                    AppLog.Info("netsh {0}：{1}", strArguments, process.ExitCode);
                 }
             }
             catch (Exception exp)
