@@ -47,6 +47,14 @@ namespace MailChatHelper.Tests
             peer.Send(message.MessageBytes, message.MessageBytes.Length, ipepTo);
         }
 
+        /// <summary>
+        /// Whether the helper logs a text within 10 seconds (a bad packet or connection is logged, and the helper goes on)
+        /// </summary>
+        private static bool Logged(string strText)
+        {
+            return HelperFixture.WaitFor(() => HelperFixture.Log(HelperFixture.BaseDirectory).Contains(strText) ? "" : null) != null;
+        }
+
         private static MCLANUdpMessage ReceiveUdp(UdpClient peer)
         {
             IPEndPoint ipepFrom = null;
@@ -63,11 +71,13 @@ namespace MailChatHelper.Tests
             using (UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.3"), 0)))
             {
                 peer.Client.ReceiveTimeout = 5000;
+                peer.Send(new byte[] { 1, 2, 3 }, 3, ipepHelper);
                 SendUdp(peer, ipepHelper, MCLANUdpMessageType.WantDownload, strMd5);
                 MCLANUdpMessage answer = ReceiveUdp(peer);
                 Assert.Equal(MCLANUdpMessageType.CanDownload, answer.Type);
                 Assert.Equal(strMd5, (string)answer.Data["md5"]);
                 Assert.Equal(mUdpPort, answer.Point.Port);
+                Assert.True(Logged("接收Udp信息异常"));
 
                 peer.Client.ReceiveTimeout = 1500;
                 foreach (string strMissing in new[] { "00000000000000000000000000000000", "../x" })
@@ -83,7 +93,9 @@ namespace MailChatHelper.Tests
         {
             byte[] arContent = Enumerable.Range(0, 300 * 1024).Select(item => (byte)(item * 7)).ToArray();
             string strMd5 = PutInCache(arContent);
+            new TcpClient(NetHelper.GetAllIP().First(), MCLANTcp.Instance.TcpPort).Close();
             Assert.Equal(arContent, Download(strMd5));
+            Assert.True(Logged("处理Tcp请求异常"));
             Assert.Empty(Download("00000000000000000000000000000000"));
             Assert.Contains("localport=" + MCLANTcp.Instance.TcpPort, File.ReadAllText(Path.Combine(HelperFixture.BaseDirectory, "netsh.rules")));
         }

@@ -161,11 +161,18 @@ namespace MailChatHelper
         /// </summary>
         private void AcceptCallback(IAsyncResult ar)
         {
-            // 监听的套接字
-            Socket socSocket = (Socket)ar.AsyncState;
-            // 接受连接
-            Socket socAccept = socSocket.EndAccept(ar);
-            UploadFile(socAccept);
+            try
+            {
+                // 监听的套接字
+                Socket socSocket = (Socket)ar.AsyncState;
+                // 接受连接
+                Socket socAccept = socSocket.EndAccept(ar);
+                UploadFile(socAccept);
+            }
+            catch (Exception ex)
+            {
+                AppLog.Exception("处理Tcp请求异常！", ex);
+            }
         }
 
         /// <summary>

@@ -119,13 +119,20 @@ namespace MailChatHelper
         /// <param name="ar"></param>
         private void ReceiveCallback(IAsyncResult ar)
         {
-            IPEndPoint ipepPoint = new IPEndPoint(IPAddress.Any, mUdpPort);
-            byte[] arMessage = mUdpClient.EndReceive(ar, ref ipepPoint);
-
-            // 只有不是本机从该端口发出的才是收到外部消息
-            if (ipepPoint.Port != mUdpPort || !(IPAddress.Loopback.Equals(ipepPoint.Address) || NetHelper.GetAllIP().Contains(ipepPoint.Address.ToString())))
+            try
             {
-                OnReceiveMessageEvent(new MCLANUdpReceiveMessageEventArgs(new MCLANUdpMessage(ipepPoint, arMessage)));
+                IPEndPoint ipepPoint = new IPEndPoint(IPAddress.Any, mUdpPort);
+                byte[] arMessage = mUdpClient.EndReceive(ar, ref ipepPoint);
+
+                // 只有不是本机从该端口发出的才是收到外部消息
+                if (ipepPoint.Port != mUdpPort || !(IPAddress.Loopback.Equals(ipepPoint.Address) || NetHelper.GetAllIP().Contains(ipepPoint.Address.ToString())))
+                {
+                    OnReceiveMessageEvent(new MCLANUdpReceiveMessageEventArgs(new MCLANUdpMessage(ipepPoint, arMessage)));
+                }
+            }
+            catch (Exception exp)
+            {
+                AppLog.Exception("接收Udp信息异常！", exp);
             }
         }
 
