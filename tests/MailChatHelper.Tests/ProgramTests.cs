@@ -66,6 +66,9 @@ namespace MailChatHelper.Tests
         [Fact]
         public void Start_LaunchesMailChatWhoseWindowGetsHeartbeats()
         {
+            // an older version installed beside the current one
+            Directory.CreateDirectory(Path.Combine(mFolder, "app-0.8.0.0"));
+            File.WriteAllText(Path.Combine(mFolder, "app-0.8.0.0", "MailChat.exe"), "");
             Func<string, bool> isHeartbeat = strWindow => HelperFixture.Messages(strWindow).Any(item => (string)item["key"] == "Heartbeat");
             Assert.Contains("远程类型注册成功", RunUntil("", () => Directory.GetFiles(mWindows).Any(isHeartbeat)));
             Assert.True(isHeartbeat(Assert.Single(Directory.GetFiles(mWindows))));

@@ -152,7 +152,7 @@ namespace MailChatHelper
 
                         // 如果安装的不是最新版本则运行最新版本
                         DirectoryInfo[] searchVersionDirectoryInfos = arChildDirectoryInfo
-                        .Where(item => item.Name.StartsWith("app-")).OrderBy(item => item.Name).ToArray();
+                        .Where(item => item.Name.StartsWith("app-")).OrderBy(item => new Version(item.Name.Substring("app-".Length))).ToArray();
                         if (searchVersionDirectoryInfos.Length <= 0)
                         {
                             return;
@@ -196,7 +196,8 @@ namespace MailChatHelper
                     tmMian.Start();
 
                     // 查找当前版本
-                    DirectoryInfo[] arChildDirectoryInfo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).GetDirectories();
+                    DirectoryInfo[] arChildDirectoryInfo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).GetDirectories()
+                        .OrderByDescending(item => item.Name == $"app-{AppConfig.Versions}").ToArray();
                     foreach (DirectoryInfo item in arChildDirectoryInfo)
                     {
                         string strMailChatPath = item.FullName + @"\MailChat.exe";
