@@ -81,7 +81,7 @@ namespace MailChatHelper.Tests
             Assert.NotNull(Wait(nFrom, "RequestScreenshott"));
             mHelper.WndProc(ComponentFactory.NativeMethods.WM_HOTKEY, new IntPtr(mHelper.Field<int>("mShowHotKeyId")), IntPtr.Zero);
             Assert.NotNull(Wait(nFrom, "OpenMailChat"));
-            mHelper.WndProc(ComponentFactory.NativeMethods.WM_HOTKEY, new IntPtr(mHelper.Field<int>("mCanTextHotKeyId")), IntPtr.Zero);
+            mHelper.WndProc(ComponentFactory.NativeMethods.WM_HOTKEY, new IntPtr(mHelper.Field<int>("mSwitchMailChatHotKeyId")), IntPtr.Zero);
             Assert.NotNull(Wait(nFrom, "RequestSwitchMailChat"));
         }
 
@@ -96,7 +96,7 @@ namespace MailChatHelper.Tests
                 mHelper.Send("{\"key\":\"HandleSwitchMailChat\"}", HelperFixture.Handle(strOther));
                 Assert.NotNull(HelperFixture.WaitMessage(strOther, 0, "SwitchMailChat"));
 
-                mHelper.WndProc(ComponentFactory.NativeMethods.WM_HOTKEY, new IntPtr(mHelper.Field<int>("mCanTextHotKeyId")), IntPtr.Zero);
+                mHelper.WndProc(ComponentFactory.NativeMethods.WM_HOTKEY, new IntPtr(mHelper.Field<int>("mSwitchMailChatHotKeyId")), IntPtr.Zero);
                 Assert.NotNull(HelperFixture.WaitMessage(strOther, 0, "RequestSwitchMailChat"));
                 Assert.NotNull(Wait(nFrom, "RequestSwitchMailChat"));
                 Assert.Single(HelperFixture.Messages(strOther), item => (string)item["key"] == "SwitchMailChat");

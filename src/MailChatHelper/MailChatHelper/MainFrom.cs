@@ -69,9 +69,9 @@ namespace MailChatHelper
         private int mHandleSwitchMailChat;
 
         /// <summary>
-        /// 检查热键是否能用的HOTKEYId
+        /// 切换MailChat大小的热键Key
         /// </summary>
-        private readonly int mCanTextHotKeyId;
+        private readonly int mSwitchMailChatHotKeyId;
 
         /// <summary>
         /// 当前电脑表示
@@ -95,7 +95,7 @@ namespace MailChatHelper
             mScreenshotHotKeyId = ComponentFactory.NativeHelpers.RegisterGlobalHotKey(Keys.A, ComponentFactory.NativeHelpers.HotKeyModifiers.Ctrl | ComponentFactory.NativeHelpers.HotKeyModifiers.Alt);
             mShowHotKeyId = ComponentFactory.NativeHelpers.RegisterGlobalHotKey(Keys.Z, ComponentFactory.NativeHelpers.HotKeyModifiers.Ctrl | ComponentFactory.NativeHelpers.HotKeyModifiers.Alt);
             // 由后台EXE注册切换尺寸的快捷键
-            mCanTextHotKeyId = ComponentFactory.NativeHelpers.RegisterGlobalHotKey(Keys.X, ComponentFactory.NativeHelpers.HotKeyModifiers.Ctrl | ComponentFactory.NativeHelpers.HotKeyModifiers.Alt);
+            mSwitchMailChatHotKeyId = ComponentFactory.NativeHelpers.RegisterGlobalHotKey(Keys.X, ComponentFactory.NativeHelpers.HotKeyModifiers.Ctrl | ComponentFactory.NativeHelpers.HotKeyModifiers.Alt);
 
             // 等待其他进程启动的通知
             ThreadPool.RegisterWaitForSingleObject(Program.ProgramStarted, OnProgramStarted, null, -1, false);
@@ -597,7 +597,7 @@ namespace MailChatHelper
                 {
                     SendOpenMailChat();
                 }
-                else if (id == mCanTextHotKeyId)
+                else if (id == mSwitchMailChatHotKeyId)
                 {
                     SendSwitchMailChat();
                 }
@@ -733,7 +733,7 @@ namespace MailChatHelper
             // 关闭热键
             ComponentFactory.NativeHelpers.UnregisterGlobalHotKey(mScreenshotHotKeyId);
             ComponentFactory.NativeHelpers.UnregisterGlobalHotKey(mShowHotKeyId);
-            ComponentFactory.NativeHelpers.UnregisterGlobalHotKey(mCanTextHotKeyId);
+            ComponentFactory.NativeHelpers.UnregisterGlobalHotKey(mSwitchMailChatHotKeyId);
 
             base.Dispose(disposing);
         }
