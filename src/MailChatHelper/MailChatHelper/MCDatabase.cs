@@ -142,7 +142,7 @@ namespace MailChatHelper
         }
 
         /// <summary>
-        /// 获取更新的ISql
+        /// 获取更新的Sql
         /// </summary>
         private string GetUpdateSql(string strTableName, Dictionary<string, object> dicKeyValue, string strWhere)
         {

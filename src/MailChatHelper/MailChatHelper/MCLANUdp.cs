@@ -161,12 +161,12 @@ namespace MailChatHelper
         /// <summary>
         /// 发送数据
         /// </summary>
-        /// <param name="ipepPint"></param>
+        /// <param name="ipepPoint"></param>
         /// <param name="mclumtType"></param>
         /// <param name="joData"></param>
-        public void SendMessage(IPEndPoint ipepPint, MCLANUdpMessageType mclumtType, JObject joData)
+        public void SendMessage(IPEndPoint ipepPoint, MCLANUdpMessageType mclumtType, JObject joData)
         {
-            SendMessage(new MCLANUdpMessage(ipepPint, mclumtType, joData));
+            SendMessage(new MCLANUdpMessage(ipepPoint, mclumtType, joData));
         }
 
         /// <summary>

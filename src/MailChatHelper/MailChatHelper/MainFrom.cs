@@ -86,7 +86,7 @@ namespace MailChatHelper
         /// <summary>
         /// 心跳定时器
         /// </summary>
-        private System.Windows.Forms.Timer tmMian;
+        private System.Windows.Forms.Timer tmMain;
 
         public MainFrom()
         {
@@ -193,7 +193,7 @@ namespace MailChatHelper
                 this.BeginInvoke(new MethodInvoker(() =>
                 {
                     InitRemoting();
-                    tmMian.Start();
+                    tmMain.Start();
 
                     // 查找当前版本
                     DirectoryInfo[] arChildDirectoryInfo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).GetDirectories()
@@ -287,9 +287,9 @@ namespace MailChatHelper
             int nHotKey = ComponentFactory.NativeHelpers.RegisterGlobalHotKey(ComponentFactory.NativeHelpers.StringToKeys(strKey),
                 ComponentFactory.NativeHelpers.StringToModifiers(strKey));
 
-            foreach (IntPtr hanlde in FindAllWindowEx("MailChatHotkeyWindowClass", null).ToList())
+            foreach (IntPtr handle in FindAllWindowEx("MailChatHotkeyWindowClass", null).ToList())
             {
-                SendMessage(hanlde, JsonConvert.SerializeObject(new
+                SendMessage(handle, JsonConvert.SerializeObject(new
                 {
                     key = TcpMessageType.CanHotKey,
                     value = nHotKey
@@ -510,7 +510,7 @@ namespace MailChatHelper
         /// <summary>
         /// 心跳
         /// </summary>
-        private void tmMian_Tick(object sender, EventArgs e)
+        private void tmMain_Tick(object sender, EventArgs e)
         {
             JObject joHeartbeat = new JObject();
             joHeartbeat.Add("key", TcpMessageType.Heartbeat);
@@ -713,9 +713,9 @@ namespace MailChatHelper
         /// <param name="strMessage"></param>
         public void SendMessageToAllClient(string strMessage)
         {
-            foreach (IntPtr hanlde in FindAllWindowEx("MailChatHotkeyWindowClass", null))
+            foreach (IntPtr handle in FindAllWindowEx("MailChatHotkeyWindowClass", null))
             {
-                SendMessage(hanlde, strMessage);
+                SendMessage(handle, strMessage);
             }
         }
 
@@ -748,12 +748,12 @@ namespace MailChatHelper
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.tmMian = new System.Windows.Forms.Timer(this.components);
+            this.tmMain = new System.Windows.Forms.Timer(this.components);
             this.SuspendLayout();
             // 
-            // tmMian
+            // tmMain
             // 
-            this.tmMian.Tick += new System.EventHandler(this.tmMian_Tick);
+            this.tmMain.Tick += new System.EventHandler(this.tmMain_Tick);
             // 
             // MainFrom
             // 
