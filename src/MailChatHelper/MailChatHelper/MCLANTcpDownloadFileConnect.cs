@@ -1,4 +1,3 @@
-using MailChatHelper;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Net.Sockets;

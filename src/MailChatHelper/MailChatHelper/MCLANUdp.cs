@@ -97,7 +97,7 @@ namespace MailChatHelper
         /// </summary>
         public void InitLANUdp()
         {
-            mUdpPort = int.Parse((string)MCLANConfig.Instance.GetConfig(MCLANConfigType.LANUdpPort));
+            mUdpPort = int.Parse(MCLANConfig.Instance.GetConfig(MCLANConfigType.LANUdpPort));
             mUdpClient = new UdpClient(mUdpPort);
 
             mUdpIPEndPoint = (IPEndPoint)mUdpClient.Client.LocalEndPoint;

@@ -287,7 +287,7 @@ namespace MailChatHelper
             int nHotKey = ComponentFactory.NativeHelpers.RegisterGlobalHotKey(ComponentFactory.NativeHelpers.StringToKeys(strKey),
                 ComponentFactory.NativeHelpers.StringToModifiers(strKey));
 
-            foreach (IntPtr handle in FindAllWindowEx("MailChatHotkeyWindowClass", null).ToList())
+            foreach (IntPtr handle in FindAllWindowEx("MailChatHotkeyWindowClass", null))
             {
                 SendMessage(handle, JsonConvert.SerializeObject(new
                 {
@@ -579,9 +579,7 @@ namespace MailChatHelper
         {
             if (m.Msg == WM_COPYDATA)
             {
-                CopyDataStruct cdsData = new CopyDataStruct();
-                Type type = cdsData.GetType();
-                cdsData = (CopyDataStruct)m.GetLParam(type);
+                CopyDataStruct cdsData = (CopyDataStruct)m.GetLParam(typeof(CopyDataStruct));
                 mHandle = cdsData.dwData;
                 AcceptMessage(cdsData);
             }
