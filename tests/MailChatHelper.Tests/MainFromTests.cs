@@ -10,7 +10,7 @@ using Xunit;
 namespace MailChatHelper.Tests
 {
     /// <summary>
-    /// MainFrom's jobs through the helper of this process: what reaches MailChat's windows
+    /// What MainFrom does, through the helper of this process: what reaches MailChat's windows
     /// </summary>
     [Collection("Helper")]
     [TestCaseOrderer("MailChatHelper.Tests.DeclarationOrderer", "MailChatHelper.Tests")]
